@@ -192,6 +192,16 @@ namespace Weldaria.PingMarkers
             {
                 var position = ping.Position;
 
+                // Remove ping if it's too old.
+                var currentTime = capi.World.ElapsedMilliseconds;
+                if ((ping.CreationTime + 10 * 1000) < currentTime)
+                {
+                    // Removes from the dictionary while Foreach walks it; this relies on the
+                    // collection allowing that.
+                    activePings.Remove(ping.PlayerUID);
+                    return;
+                }
+
                 // Only render pings which are within the render distance.
                 var distance = (float)capi.World.Player.Entity.Pos.XYZ.DistanceTo(ping.Position);
                 if (distance > maxRenderDistance) 
@@ -209,16 +219,6 @@ namespace Weldaria.PingMarkers
 
                 pingShader.UniformMatrix("modelMatrix", pingModelMatrix.Values);
                 rapi.RenderMesh(cubeMeshRef);
-
-                // Remove ping if it's too old.
-                var currentTime = capi.World.ElapsedMilliseconds;
-                // Expiry is checked only here, so pings outside render distance are never removed.
-                if ((ping.CreationTime + 10 * 1000) < currentTime)
-                {
-                    // Removes from the dictionary while Foreach walks it; this relies on the
-                    // collection allowing that.
-                    activePings.Remove(ping.PlayerUID);
-                }
             });
 
             // Finish up.
