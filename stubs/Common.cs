@@ -69,16 +69,18 @@ namespace Vintagestory.API.Common
 
         public NetworkAPI Network => network ??= new NetworkAPI(server ?? (ServerAPI)this, this as ClientAPI);
 
+        string ModConfigPath => Path.Combine(DataPath, "ModConfig");
+
         public T LoadModConfig<T>(string filename)
         {
-            var path = Path.Combine(DataPath, "ModConfig", filename);
+            var path = Path.Combine(ModConfigPath, filename);
             return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path), JsonOptions)! : default!;
         }
 
         public void StoreModConfig<T>(T jsonSerializeableData, string filename)
         {
-            Directory.CreateDirectory(Path.Combine(DataPath, "ModConfig"));
-            File.WriteAllText(Path.Combine(DataPath, "ModConfig", filename), JsonSerializer.Serialize(jsonSerializeableData, JsonOptions));
+            Directory.CreateDirectory(ModConfigPath);
+            File.WriteAllText(Path.Combine(ModConfigPath, filename), JsonSerializer.Serialize(jsonSerializeableData, JsonOptions));
         }
 
         protected void LoadMods(Type[] modTypes)
