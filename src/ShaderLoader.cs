@@ -23,8 +23,6 @@ public class ShaderLoader
         capi.Shader.RegisterMemoryShaderProgram(shaderName, shader);
  
         // Returns false on compile failure, and the caller ignores the result.
-        if (!shader.Compile())
-            return false;
-        return true;
+        return shader.Compile();
     }
 }
