@@ -62,7 +62,7 @@ namespace Weldaria.PingMarkers
             
             maxRenderDistance = modSystem.ClientConfig.MaxRenderDistanceMeters;
             // Capped at 3 digits to keep labels short.
-            distanceDigits = Math.Clamp(modSystem.ClientConfig.DistanceTextDigits, 0, 3); // Min 0, max 3 digits.
+            distanceDigits = Math.Clamp(modSystem.ClientConfig.DistanceTextDigits, 0, 3);
             showDistance = modSystem.ClientConfig.ShowDistance;
             showName = modSystem.ClientConfig.ShowPlayerName;
 
@@ -133,7 +133,7 @@ namespace Weldaria.PingMarkers
                         {
                             textString += " (";
                         }
-                        textString += $"{distanceString}";
+                        textString += distanceString;
                         if (showName)
                         {
                             textString += ")";
@@ -149,9 +149,7 @@ namespace Weldaria.PingMarkers
 
         public void AddPing(Ping ping)
         {
-            string pingKey = ping.PlayerUID;
-
-            activePings[pingKey] = ping;
+            activePings[ping.PlayerUID] = ping;
         }
 
         void LoadShader()
@@ -257,7 +255,7 @@ namespace Weldaria.PingMarkers
                 var width = (int)textSize.Width + background.HorPadding * 2 + ptexOffset;
                 var height = (int)textSize.Height + background.VerPadding * 2 + ptexOffset;
 
-                textLoadedTexture = capi.Gui.TextTexture.GenTextTexture(text, font, System.Math.Min(width, 2048), height, background);
+                textLoadedTexture = capi.Gui.TextTexture.GenTextTexture(text, font, Math.Min(width, 2048), height, background);
             }
         }
 
