@@ -10,14 +10,14 @@ public class ShaderLoader
     {
         var vert = "weldaria.pingmarkers:shaders/" + shaderName + ".vert";
         var frag = "weldaria.pingmarkers:shaders/" + shaderName + ".frag";
-        IAsset vertexAssets = capi.Assets.Get(new AssetLocation(vert));
-        IAsset fragmentAssets = capi.Assets.Get(new AssetLocation(frag));
+        IAsset vertexAsset = capi.Assets.Get(new AssetLocation(vert));
+        IAsset fragmentAsset = capi.Assets.Get(new AssetLocation(frag));
 
         shader = capi.Shader.NewShaderProgram();
         shader.VertexShader = capi.Shader.NewShader(EnumShaderType.VertexShader);
         shader.FragmentShader = capi.Shader.NewShader(EnumShaderType.FragmentShader);
-        shader.VertexShader.Code     = vertexAssets.ToText();
-        shader.FragmentShader.Code   = fragmentAssets.ToText();
+        shader.VertexShader.Code     = vertexAsset.ToText();
+        shader.FragmentShader.Code   = fragmentAsset.ToText();
         // Registered before compiling, so a failed compile still leaves the program registered
         // under this name.
         capi.Shader.RegisterMemoryShaderProgram(shaderName, shader);

@@ -250,10 +250,10 @@ namespace Weldaria.PingMarkers
                     FillColor = new double[] { 0.41, 0.2, 0.04, 0.6 }
                 };
 
-                var ptexOffset = 10;
+                var textureMargin = 10;
                 // Padding on both sides plus a margin; width capped at 2048 px.
-                var width = (int)textSize.Width + background.HorPadding * 2 + ptexOffset;
-                var height = (int)textSize.Height + background.VerPadding * 2 + ptexOffset;
+                var width = (int)textSize.Width + background.HorPadding * 2 + textureMargin;
+                var height = (int)textSize.Height + background.VerPadding * 2 + textureMargin;
 
                 textLoadedTexture = capi.Gui.TextTexture.GenTextTexture(text, font, Math.Min(width, 2048), height, background);
             }
@@ -274,8 +274,8 @@ namespace Weldaria.PingMarkers
             }
 
             // The scale shrinks with depth and is clamped to 0.3..0.8.
-            var distance = 1.0f / Math.Max(1, (float)screenPos.Z);
-            var renderScale = Math.Max(0.3f, Math.Min(0.8f, distance));
+            var inverseDepth = 1.0f / Math.Max(1, (float)screenPos.Z);
+            var renderScale = Math.Max(0.3f, Math.Min(0.8f, inverseDepth));
 
             if (renderScale > 0.6f)
             {
